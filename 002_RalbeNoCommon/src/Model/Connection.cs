@@ -1,0 +1,9 @@
+namespace RalbeNoCommon.Model
+{
+    /// <summary>
+    /// Has no members; it carries no connection data.
+    /// </summary>
+    public class Connection
+    {
+    }
+}
