@@ -12,6 +12,7 @@ using RalbeNoCommon;
 using RalbeNoCommon.Model;
 using System.Runtime.InteropServices;
 using Model = RalbeNoCommon.Model;
+using Command = Microsoft.AnalysisServices.Command;
 
 namespace RalbeNoInternal
 {
@@ -89,9 +90,9 @@ namespace RalbeNoInternal
                     int precision = -1;
                     Model.ColumnDataType datatype = Convert(keyCol.DataType, out precision);
 
-                    ColumnType columnType = ColumnType.DataColumn;
+                    ColumnType columnType = ColumnType.DEFAULT;
                     string expression = null;
-                    if( datatype == ColumnDataType.Other)
+                    if( datatype == ColumnDataType.UNDEF)
                     {
                         // There are columns that reference sql
                         if( keyCol.DataType == OleDbType.Empty )
@@ -99,7 +100,7 @@ namespace RalbeNoInternal
                             ExpressionBinding eb = keyCol.Source as ExpressionBinding;
                             Debug.Assert( eb != null );
                             expression = eb.Expression;
-                            columnType = ColumnType.CalculatedColumn;
+                            columnType = ColumnType.COMPUTED;
                         }
                     }
 
@@ -160,7 +161,7 @@ namespace RalbeNoInternal
                     Model.Table tab = m.GetTableByName(tableName);
                     Debug.Assert(tab != null);
                     // The command has our annotations and must refer to a measure, so add it to the model
-                    RalbeNoCommon.Model.Column measure = new Model.Column(tab, colName, colName, true, ColumnDataType.NonCounting, -1, ColumnType.Measure,
+                    RalbeNoCommon.Model.Column measure = new Model.Column(tab, colName, colName, true, ColumnDataType.DOUBLE, -1, ColumnType.MEASURE,
                                                                 cmd.Text);
                     tab.AddColumn(measure);
                     // Also add the command, as it is needed later on
@@ -321,7 +322,7 @@ namespace RalbeNoInternal
             // Set the keycolumn hashKeyID
             DataItem di = new DataItem();
             // An Empty key type with an ExpressionBinding is the same shape GetModel reads back as
-            // a calculated column, so this attribute will load as ColumnType.CalculatedColumn.
+            // a calculated column, so this attribute will load as ColumnType.COMPUTED.
             di.DataType = OleDbType.Empty;
             di.Source = new ExpressionBinding(hkExpression);
 
@@ -504,7 +505,7 @@ namespace RalbeNoInternal
                 case OleDbType.TinyInt:      
                     {
                         precision = 0;
-                        return Model.ColumnDataType.Couting;
+                        return Model.ColumnDataType.INTEGER;
                     }
 
                 case OleDbType.Numeric:   
@@ -512,20 +513,20 @@ namespace RalbeNoInternal
                 case OleDbType.Double:
                 case OleDbType.Decimal:      
                     {
-                        return Model.ColumnDataType.NonCounting;
+                        return Model.ColumnDataType.DOUBLE;
                     }
 
                 case OleDbType.Char:
                 case OleDbType.BSTR:         
                 case OleDbType.WChar:        
                     {
-                        return Model.ColumnDataType.Text;
+                        return Model.ColumnDataType.TEXT;
                     }
 
-                // Unlisted types map to Other; GetModel then checks for Empty to detect calculated
+                // Unlisted types map to UNDEF; GetModel then checks for Empty to detect calculated
                 // columns.
                 default:
-                    return Model.ColumnDataType.Other;
+                    return Model.ColumnDataType.UNDEF;
             }
         }
 

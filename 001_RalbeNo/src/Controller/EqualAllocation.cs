@@ -102,7 +102,7 @@ namespace RalbeNo.Controller
             if (BMath.IsZero(sum, scale))
             {
                 if (!BMath.IsZero(BMath.AbsSum(weights), scale))
-                    new InvalidOperationException("unsupported weights distribution");
+                    throw new InvalidOperationException("unsupported weights distribution");
 
                 // 0,0,0 -> 1, 1, 1 for leaves whose weights are 0.
                 weights = new double[leaves.Length];
@@ -169,7 +169,7 @@ namespace RalbeNo.Controller
             if (BMath.IsZero(sum, scale))
             {
                 if (!BMath.IsZero(BMath.AbsSum(weights), scale))
-                    new InvalidOperationException("unsupported weights distribution");
+                    throw new InvalidOperationException("unsupported weights distribution");
 
                 // 0,0,0 -> 1, 1, 1 for leaves whose weights are 0.
                 weights = new double[leaves.Length];

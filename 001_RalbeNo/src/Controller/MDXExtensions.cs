@@ -153,9 +153,16 @@ namespace RalbeNo.Controller
             return String.Format("{0}.{1}", pathes[0], pathes[1]);
 
         }
+        /// <summary>
+        /// Gives the first three dot segments, for example "[Sales].[Region].[Region]" from
+        /// "[Sales].[Region].[Region].&amp;[North]".
+        /// </summary>
         public static string MDXLevelOf(this string member)
         {
-            throw new NotImplementedException();
+            Debug.Assert(!String.IsNullOrEmpty(member));
+            string[] pathes = member.Split(new char[] { '.' });
+            Debug.Assert((pathes.Length > 2));
+            return String.Format("{0}.{1}.{2}", pathes[0], pathes[1], pathes[2]);
         }
 
         /// <summary>

@@ -439,6 +439,7 @@ namespace RalbeNo.Controller
 
             internal void Merge(DataChanges dc)
             {
+                _changes.AddRange(dc.Changes);
             }
         }
 
@@ -460,12 +461,17 @@ namespace RalbeNo.Controller
             _wbkTypeColl.Add(new WritebackType() { WriteBackType = ColumnWritebackType.Editable, DisplayType = "Editable" });
             _wbkTypeColl.Add(new WritebackType() { WriteBackType = ColumnWritebackType.Granularity, DisplayType = "Granularity" });
 
-            _allocColl.Add(new Allocation() { Mode = AllocationMode.None, DisplayMode = "" });
-            _allocColl.Add(new Allocation() { Mode = AllocationMode.EqualAllocation, DisplayMode = "Equal Allocation" });
-            _allocColl.Add(new Allocation() { Mode = AllocationMode.EqualIncrement, DisplayMode = "Equal Increment" });
-            _allocColl.Add(new Allocation() { Mode = AllocationMode.WeightedAllocation, DisplayMode = "Weighted Allocation" });
-            _allocColl.Add(new Allocation() { Mode = AllocationMode.WeightedIncrement, DisplayMode = "Weighted Increment" });
-            _allocColl.Add(new Allocation() { Mode = AllocationMode.Replicate, DisplayMode = "Replicate" });
+            _allocColl.Add(new Allocation() { Mode = AllocationMode.UNDEF, DisplayMode = "" });
+            _allocColl.Add(new Allocation() { Mode = AllocationMode.EQUAL_ALLOCATION, DisplayMode = "Equal Allocation" });
+            _allocColl.Add(new Allocation() { Mode = AllocationMode.EQUAL_INCREMENT, DisplayMode = "Equal Increment" });
+            _allocColl.Add(new Allocation() { Mode = AllocationMode.WEIGHTED_ALLOCATION, DisplayMode = "Weighted Allocation" });
+            _allocColl.Add(new Allocation() { Mode = AllocationMode.WEIGHTED_INCREMENT, DisplayMode = "Weighted Increment" });
+            _allocColl.Add(new Allocation() { Mode = AllocationMode.REPLICATE, DisplayMode = "Replicate" });
+
+            CustomProperty settings = CustomPropertiesManager.GetProperty(_workbook, "SETTINGS", false);
+            if (settings != null)
+                foreach (WritebackSettingRow wbsr in (List<WritebackSettingRow>)GetObject(settings.Value, typeof(List<WritebackSettingRow>)))
+                    _writebackSettings.Add(wbsr.Column, wbsr);
 
             _isPreparedWorkbook = CheckIsPreparedWorkbook();
             this.ManuallyCalculateChanges = false;
@@ -480,6 +486,24 @@ namespace RalbeNo.Controller
         private Application Application
         {
             get { return _application; }
+        }
+
+        private bool Initialize()
+        {
+            if (_initialized)
+                return true;
+            try
+            {
+                _srv = Factory.CreateInstance();
+                _srv.Initialize(_workbook);
+                _initialized = true;
+            }
+            catch (Exception)
+            {
+                // No model in the workbook (or no engine): EnsureModel reports it.
+                _srv = null;
+            }
+            return _initialized;
         }
 
         private bool EnsureModel(bool force = false)
@@ -650,10 +674,25 @@ namespace RalbeNo.Controller
 
         internal void Commit()
         {
+            if (!EnsureModel())
+                return;
+
+            foreach (IGrouping<string, WritebackSettingRow> g in _writebackSettings.Values.GroupBy(x => Column.ParseTable(x.Column)))
+                AttachWritebackTable(g);
+
+            CustomPropertiesManager.SetProperty(_workbook, "RUNNING", true.ToString());
+            _isPreparedWorkbook = true;
+            _ucControl.DisableSubmitButtons();
+            EnsureModel(true);
+            InvalidateRibbon();
         }
 
         internal void Close()
         {
+            if (_initialized)
+                _srv.Disconnect();
+            if (_ucsettingTaskPane != null)
+                Globals.ThisAddIn.CustomTaskPanes.Remove(_ucsettingTaskPane);
         }
 
         internal void ModelChange(ModelChanges Changes)
@@ -678,15 +717,15 @@ namespace RalbeNo.Controller
             {
                 foreach (Column c in t.Columns)
                 {
-                    // Only Int64 and String attributes are offered as granularity sources.
-                    if (c.ColumnType == ColumnType.Attribute)
-                        if(c.DataType == ColumnDataType.Int64 || c.DataType == ColumnDataType.String)
+                    // Only INTEGER and TEXT attributes are offered as granularity sources.
+                    if (c.ColumnType == ColumnType.DEFAULT)
+                        if(c.DataType == ColumnDataType.INTEGER || c.DataType == ColumnDataType.TEXT)
                             _srcCols.Add(new RefColumn() { Column = c.FullName, DisplayColumn = c.FullName });
-                    if (c.ColumnType == ColumnType.Measure)
+                    if (c.ColumnType == ColumnType.MEASURE)
                         if (c.IsPowerPivotMeasure())
                             _measCols.Add(new RefColumn() { Column = c.ID, DisplayColumn = c.ID });
                     
-                    if (c.ColumnType == ColumnType.Attribute)
+                    if (c.ColumnType == ColumnType.DEFAULT)
                     {
                         index = _ucControl.Grid.Rows.Add();
                         _ucControl.Grid.Rows[index].Cells[_ucControl.ColumnIndex].Value = c.FullName;
@@ -762,7 +801,7 @@ namespace RalbeNo.Controller
                 {
                     string source = string.Empty;
                     string weightfield = string.Empty;
-                    AllocationMode allocation = AllocationMode.None;
+                    AllocationMode allocation = AllocationMode.UNDEF;
                     string measure = string.Empty;
                     int scale = -1;
                     
@@ -790,7 +829,7 @@ namespace RalbeNo.Controller
                             measure = (string)o;
 
                             allocation = (AllocationMode)alloc;
-                            if (allocation == AllocationMode.WeightedAllocation || allocation == AllocationMode.WeightedIncrement)
+                            if (allocation == AllocationMode.WEIGHTED_ALLOCATION || allocation == AllocationMode.WEIGHTED_INCREMENT)
                             {
                                 weightfield = (string)dgvr.Cells[_ucControl.WeightedIndex].Value;
                                 if (string.IsNullOrWhiteSpace(weightfield))
@@ -1097,7 +1136,7 @@ namespace RalbeNo.Controller
             {
                 foreach (Column c in table.Columns)
                 {
-                    if (c.ColumnType == ColumnType.Measure)
+                    if (c.ColumnType == ColumnType.MEASURE)
                         measures.Add(c);
                 }
             }
@@ -1195,8 +1234,24 @@ namespace RalbeNo.Controller
             return true;
         }
 
-        private void AttachWritebackTable()
+        private void AttachWritebackTable(IGrouping<string, WritebackSettingRow> g)
         {
+            Worksheet wbkSheet;
+            string listObjectName, hkFormulaR1C1;
+            AddWritebackSheet(g, out wbkSheet);
+            AddWritebackTable(g, wbkSheet, out listObjectName, out hkFormulaR1C1);
+            AddListObjectToModel(listObjectName);
+
+            // The session sees the new model table once it is connected again.
+            _srv.Reconnect();
+            string wbkTableID = _srv.GetDimensionIDByName(listObjectName);
+            string tableID = _model.GetTableByName(g.Key).ID;
+
+            _srv.DeployCloneRelationships(tableID, wbkTableID);
+            _srv.DeployAddHashKeyColumn(tableID, "_HKEY_", hkFormulaR1C1);
+            _srv.DeployAddHashKeysRelationship(tableID, "_HKEY_", wbkTableID);
+            foreach (WritebackSettingRow wbsr in g.Where(x => x.WritebackType == ColumnWritebackType.Editable))
+                _srv.DeployAddValueColumns(tableID, wbkTableID, Column.ParseName(wbsr.Column));
         }
 
         private void AddListObjectToModel(string listObjectName)
@@ -1656,19 +1711,19 @@ namespace RalbeNo.Controller
                 // column precision captured in UpdateSettings.
                 switch(wss.Parent.Allocation)
                 {
-                    case AllocationMode.EqualAllocation:
+                    case AllocationMode.EQUAL_ALLOCATION:
                         EqualAllocation.Allocate(targetValues, change.Value, wss.Scale);
                         break;
-                    case AllocationMode.EqualIncrement:
+                    case AllocationMode.EQUAL_INCREMENT:
                         EqualIncrement.Allocate(targetValues, change.Value, wss.Scale);
                         break;
-                    case AllocationMode.Replicate:
+                    case AllocationMode.REPLICATE:
                         ReplicateAllocation.Allocate(targetValues, change.Value, wss.Scale);
                         break;
-                    case AllocationMode.WeightedAllocation:
+                    case AllocationMode.WEIGHTED_ALLOCATION:
                         WeightedAllocation.Allocate(targetValues, (wss.Parent.WeigthExpression != null) ? weights.ToArray() : null, change.Value, wss.Scale);
                         break;
-                    case AllocationMode.WeightedIncrement:
+                    case AllocationMode.WEIGHTED_INCREMENT:
                         WeightedIncrement.Allocate(targetValues, (wss.Parent.WeigthExpression != null) ? weights.ToArray() : null, change.Value, wss.Scale);
                         break;
                 }
