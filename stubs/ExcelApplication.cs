@@ -58,6 +58,7 @@ namespace Microsoft.Office.Interop.Excel
         public Workbook Open(Workbook wb)
         {
             Workbooks.Add(wb);
+            if (!Workbook.Opened.Contains(wb)) Workbook.Opened.Add(wb);
             if (EnableEvents) WorkbookOpen?.Invoke(wb);
             return wb;
         }

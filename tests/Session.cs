@@ -6,6 +6,9 @@ using System.Windows.Forms;
 using ExampleHost;
 using Microsoft.Office.Tools;
 using RalbeNo.Controller;
+using RalbeNo.View;
+using RalbeNoCommon;
+using RalbeNoCommon.Model;
 using Excel = Microsoft.Office.Interop.Excel;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -45,6 +48,44 @@ namespace RalbeNo.Tests
         internal Master Master
         {
             get { return ((Ribbon1)AddIn.CreateRibbonExtensibilityObject()).MasterOf(Workbook); }
+        }
+
+        internal UCWritebackSettings Pane
+        {
+            get { return (UCWritebackSettings)Panes.Single().Control; }
+        }
+
+        /// <summary>Picks, in the settings grid row of the column, what the user picks.</summary>
+        internal void Set(string column, ColumnWritebackType type, string source = null, AllocationMode? allocation = null, string weight = null, string measure = null)
+        {
+            UCWritebackSettings pane = Pane;
+            DataGridViewRow row = pane.Grid.Rows.Cast<DataGridViewRow>().Single(x => (string)x.Cells[pane.ColumnIndex].Value == column);
+            row.Cells[pane.TypeIndex].Value = type;
+            row.Cells[pane.SourceIndex].Value = source;
+            row.Cells[pane.AllocationIndex].Value = allocation;
+            row.Cells[pane.WeightedIndex].Value = weight;
+            row.Cells[pane.MeasureIndex].Value = measure;
+        }
+
+        internal void Press(string text)
+        {
+            ButtonBase button = ControlsOf<ButtonBase>(Pane).Single(x => x.Text == text);
+            if (button is CheckBox box)
+                box.Checked = !box.Checked;
+            else
+                ((Button)button).PerformClick();
+        }
+
+        /// <summary>Saves settings for the sample's Sales table through the pane, then commits them.</summary>
+        internal void Prepare(AllocationMode allocation = AllocationMode.EQUAL_ALLOCATION, string weight = null)
+        {
+            if (!Ribbon.Pressed("Settings"))
+                Ribbon.Click("Settings");
+            Set("'Sales'[Region]", ColumnWritebackType.Granularity, source: "'Sales'[Region]");
+            Set("'Sales'[Product]", ColumnWritebackType.Granularity, source: "'Sales'[Product]");
+            Set("'Sales'[Amount]", ColumnWritebackType.Editable, allocation: allocation, weight: weight, measure: "Sum of Amount");
+            Answer(() => Press("Save"));
+            Press("Commit");
         }
 
         internal Excel.Range this[string address]
