@@ -800,7 +800,7 @@ namespace RalbeNo.Controller
                 foreach (DataGridViewRow dgvr in this._ucControl.Grid.Rows)
                 {
                     string source = string.Empty;
-                    string weightfield = string.Empty;
+                    string weightfield = null;
                     AllocationMode allocation = AllocationMode.UNDEF;
                     string measure = string.Empty;
                     int scale = -1;
