@@ -75,7 +75,7 @@ namespace ExampleHost
                 }
                 catch (Exception e)
                 {
-                    Console.WriteLine("error: " + e);
+                    Console.WriteLine("error: " + e.Message);
                 }
                 finally
                 {

@@ -20,7 +20,7 @@ namespace RalbeNo.Tests
                 list.SelectedIndex = 0;
                 Session.ControlsOf<TextBox>(form).Single().Text = "SUM('Sales'[Weight])";
                 Session.ControlsOf<Button>(form).Single(x => x.Text == "Update").PerformClick();
-                form.Close();
+                Session.ControlsOf<Button>(form).Single(x => x.Text == "Close").PerformClick();
             });
 
             Assert.Equal(new[] { "Sum of Amount", "Sum of Weight" }, listed);

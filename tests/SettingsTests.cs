@@ -31,6 +31,13 @@ namespace RalbeNo.Tests
             Assert.Equal(new object[] { "'Sales'[Region]", "'Sales'[Product]", "'Sales'[Amount]", "'Sales'[Weight]" }, Column(pane, pane.ColumnIndex));
             Assert.Equal(new[] { "", "'Sales'[Region]", "'Sales'[Product]", "'Sales'[Amount]" }, Items(pane, pane.SourceIndex));
             Assert.Equal(new[] { "", "Sum of Amount", "Sum of Weight" }, Items(pane, pane.MeasureIndex));
+
+            // After a model change the pane reads the model again.
+            ExampleHost.SampleWorkbook.AddTable(s.Workbook, "Regions", "Regions", new object[,] { { "Region" }, { "North" } });
+            s.App.ChangeModel(s.Workbook);
+            s.Ribbon.Click("Settings");
+            s.Ribbon.Click("Settings");
+            Assert.Equal("'Regions'[Region]", Column(pane, pane.ColumnIndex).Last());
         }
 
         [Fact]

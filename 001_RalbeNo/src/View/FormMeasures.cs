@@ -23,11 +23,15 @@ namespace RalbeNo.View
             _measures = new ListBox() { Dock = DockStyle.Left, Width = 200 };
             _measures.SelectedIndexChanged += (s, e) => ShowFormula();
             _formula = new TextBox() { Dock = DockStyle.Fill, Multiline = true, Enabled = false };
-            _update = new Button() { Text = "Update", Dock = DockStyle.Bottom, Enabled = false };
+            _update = new Button() { Text = "Update", Enabled = false };
             _update.Click += (s, e) => UpdateFormula();
+            Button close = new Button() { Text = "Close", DialogResult = DialogResult.Cancel };
+            CancelButton = close;
+            FlowLayoutPanel buttons = new FlowLayoutPanel() { Dock = DockStyle.Bottom, AutoSize = true };
+            buttons.Controls.AddRange(new Control[] { _update, close });
             Controls.Add(_formula);
             Controls.Add(_measures);
-            Controls.Add(_update);
+            Controls.Add(buttons);
             Load += (s, e) => LoadMeasures();
         }
 
