@@ -137,49 +137,59 @@ namespace Microsoft.Office.Interop.Excel
         internal Application Application { get { return (Application)Parent; } }
     }
 
-    public class Sheets : IEnumerable<Worksheet>
+    /// <summary>Items by 1-based index or by name; a missing one throws, as Excel does.</summary>
+    public class ExcelCollection<T> : IEnumerable<T> where T : class
     {
-        private readonly List<Worksheet> _sheets = new List<Worksheet>();
-        private readonly Workbook _parent;
+        internal readonly List<T> Items = new List<T>();
+        private readonly Func<T, string> _name;
 
-        internal Sheets(Workbook parent)
+        internal ExcelCollection(Func<T, string> name)
         {
-            _parent = parent;
+            _name = name;
         }
 
-        public int Count { get { return _sheets.Count; } }
+        public int Count { get { return Items.Count; } }
 
-        /// <summary>A 1-based index or a sheet name; a missing one throws, as Excel does.</summary>
-        public Worksheet this[object index]
+        public T this[object index]
         {
             get
             {
-                Worksheet ws = index is string name
-                    ? _sheets.FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase))
-                    : _sheets.ElementAtOrDefault(Convert.ToInt32(index) - 1);
-                if (ws == null)
-                    throw new COMException("Invalid index.");
-                return ws;
+                T item = index is string name
+                    ? Items.FirstOrDefault(x => string.Equals(_name(x), name, StringComparison.OrdinalIgnoreCase))
+                    : Items.ElementAtOrDefault(Convert.ToInt32(index) - 1);
+                if (item == null)
+                    throw new COMException("Invalid index: " + index);
+                return item;
             }
         }
 
-        public Worksheet Add()
+        public IEnumerator<T> GetEnumerator()
         {
-            int n = _sheets.Count + 1;
-            while (_sheets.Any(x => x.Name == "Sheet" + n)) n++;
-            Worksheet ws = new Worksheet(_parent, "Sheet" + n);
-            _sheets.Add(ws);
-            return ws;
-        }
-
-        public IEnumerator<Worksheet> GetEnumerator()
-        {
-            return _sheets.ToList().GetEnumerator();
+            return Items.ToList().GetEnumerator();
         }
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
         {
             return GetEnumerator();
+        }
+    }
+
+    public class Sheets : ExcelCollection<Worksheet>
+    {
+        private readonly Workbook _parent;
+
+        internal Sheets(Workbook parent) : base(x => x.Name)
+        {
+            _parent = parent;
+        }
+
+        public Worksheet Add()
+        {
+            int n = Items.Count + 1;
+            while (Items.Any(x => x.Name == "Sheet" + n)) n++;
+            Worksheet ws = new Worksheet(_parent, "Sheet" + n);
+            Items.Add(ws);
+            return ws;
         }
     }
 
@@ -203,27 +213,17 @@ namespace Microsoft.Office.Interop.Excel
         }
     }
 
-    public class CustomProperties : IEnumerable<CustomProperty>
+    public class CustomProperties : ExcelCollection<CustomProperty>
     {
-        private readonly List<CustomProperty> _props = new List<CustomProperty>();
-
-        public int Count { get { return _props.Count; } }
+        internal CustomProperties() : base(x => x.Name)
+        {
+        }
 
         public CustomProperty Add(string Name, string Value)
         {
-            CustomProperty p = new CustomProperty(_props, Name, Value);
-            _props.Add(p);
+            CustomProperty p = new CustomProperty(Items, Name, Value);
+            Items.Add(p);
             return p;
-        }
-
-        public IEnumerator<CustomProperty> GetEnumerator()
-        {
-            return _props.ToList().GetEnumerator();
-        }
-
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
         }
     }
 }

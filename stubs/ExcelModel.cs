@@ -90,31 +90,10 @@ namespace Microsoft.Office.Interop.Excel
         }
     }
 
-    public class ModelTables : IEnumerable<ModelTable>
+    public class ModelTables : ExcelCollection<ModelTable>
     {
-        internal readonly List<ModelTable> Items = new List<ModelTable>();
-
-        public int Count { get { return Items.Count; } }
-
-        public ModelTable this[object index]
+        internal ModelTables() : base(x => x.Name)
         {
-            get
-            {
-                ModelTable t = index is string name ? Items.FirstOrDefault(x => x.Name == name) : Items.ElementAtOrDefault(Convert.ToInt32(index) - 1);
-                if (t == null)
-                    throw new COMException("No model table " + index);
-                return t;
-            }
-        }
-
-        public IEnumerator<ModelTable> GetEnumerator()
-        {
-            return Items.GetEnumerator();
-        }
-
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
         }
     }
 

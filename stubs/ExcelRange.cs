@@ -257,28 +257,13 @@ namespace Microsoft.Office.Interop.Excel
         }
     }
 
-    public class ListObjects : IEnumerable<ListObject>
+    public class ListObjects : ExcelCollection<ListObject>
     {
-        private readonly List<ListObject> _items = new List<ListObject>();
         private readonly Worksheet _sheet;
 
-        internal ListObjects(Worksheet sheet)
+        internal ListObjects(Worksheet sheet) : base(x => x.Name)
         {
             _sheet = sheet;
-        }
-
-        public int Count { get { return _items.Count; } }
-
-        /// <summary>A 1-based index or a name.</summary>
-        public ListObject this[object index]
-        {
-            get
-            {
-                ListObject lo = index is string name ? _items.FirstOrDefault(x => x.Name == name) : _items.ElementAtOrDefault(Convert.ToInt32(index) - 1);
-                if (lo == null)
-                    throw new COMException("Invalid index.");
-                return lo;
-            }
         }
 
         public ListObject AddEx(XlListObjectSourceType SourceType = XlListObjectSourceType.xlSrcRange, object Source = null, object LinkSource = null,
@@ -289,18 +274,8 @@ namespace Microsoft.Office.Interop.Excel
                 throw new COMException("The stand-in takes a range with its header row only.");
             int n = _sheet.Parent.Sheets.Sum(x => x.ListObjects.Count) + 1;
             ListObject lo = new ListObject(_sheet, "Table" + n, range.R1, range.C1, range.C2 - range.C1 + 1, range.R2 - range.R1);
-            _items.Add(lo);
+            Items.Add(lo);
             return lo;
-        }
-
-        public IEnumerator<ListObject> GetEnumerator()
-        {
-            return _items.GetEnumerator();
-        }
-
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
         }
     }
 

@@ -13,10 +13,8 @@ namespace RalbeNo.Tests
         [Fact]
         public void CommitAddsTheWritebackSheetsTablesAndModelObjects()
         {
-            Excel.Workbook wb = SampleWorkbook.Create(new Excel.Application(), Session.NewName());
-            SampleWorkbook.AddTable(wb, "Regions", "Regions", new object[,] { { "Region", "Manager" }, { "North", "Ann" }, { "South", "Bob" } });
+            Excel.Workbook wb = Session.SampleWithRegions();
             SampleWorkbook.AddTable(wb, "Budget", "Budget Plan", new object[,] { { "Year", "Plan" }, { 2024.0, 10.5 } });
-            wb.Model.AddRelationship("Sales", "Region", "Regions", "Region");
             Session s = new Session(wb);
             s.Ribbon.Click("Settings");
             s.Set("'Budget Plan'[Year]", ColumnWritebackType.Granularity, source: "'Budget Plan'[Year]");

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using ExampleHost;
 using RalbeNoCommon;
 using RalbeNoCommon.Model;
 using Xunit;
@@ -14,9 +13,7 @@ namespace RalbeNo.Tests
         [Fact]
         public void GetModelReadsTablesColumnsRelationshipsAndMeasures()
         {
-            Excel.Workbook wb = SampleWorkbook.Create(new Excel.Application(), Session.NewName());
-            SampleWorkbook.AddTable(wb, "Regions", "Regions", new object[,] { { "Region", "Manager" }, { "North", "Ann" }, { "South", "Bob" } });
-            wb.Model.AddRelationship("Sales", "Region", "Regions", "Region");
+            Excel.Workbook wb = Session.SampleWithRegions();
 
             IAnalysisServices srv = Factory.CreateInstance();
             srv.Initialize(wb);

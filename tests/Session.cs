@@ -36,6 +36,15 @@ namespace RalbeNo.Tests
             return $"/tmp/{Guid.NewGuid()}/Sample.xlsx";
         }
 
+        /// <summary>The sample workbook with a Regions table that Sales[Region] relates to.</summary>
+        internal static Excel.Workbook SampleWithRegions()
+        {
+            Excel.Workbook wb = SampleWorkbook.Create(new Excel.Application(), NewName());
+            SampleWorkbook.AddTable(wb, "Regions", "Regions", new object[,] { { "Region", "Manager" }, { "North", "Ann" }, { "South", "Bob" } });
+            wb.Model.AddRelationship("Sales", "Region", "Regions", "Region");
+            return wb;
+        }
+
         internal void Start()
         {
             AddIn = new ThisAddIn(App, Panes);
