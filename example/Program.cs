@@ -63,7 +63,7 @@ namespace ExampleHost
             EventHandler idle = (s, e) =>
             {
                 if (done.IsSet || !Application.OpenForms.Cast<Form>().Any(x => x.Modal)) return;
-                Console.WriteLine("window open: " + string.Join(", ", Application.OpenForms.Cast<Form>().Where(x => x.Modal).Select(x => x.Text)));
+                Console.WriteLine("window open: " + string.Join(", ", Application.OpenForms.Cast<Form>().Where(x => x.Modal).Select(x => x.Text.Length > 0 ? x.Text : "a message box (press OK)")));
                 done.Set();
             };
             ui.BeginInvoke((Action)(() =>
