@@ -111,11 +111,7 @@ namespace ExampleHost
                         Console.WriteLine($"{id}: {(_ribbon.Enabled(id) ? "enabled" : "disabled")}{(_ribbon.Pressed(id) ? ", pressed" : "")}");
                     break;
                 case "press":
-                    Control target = Controls().First(x => x is ButtonBase && x.Text == rest && x.Enabled);
-                    if (target is CheckBox box)
-                        box.Checked = !box.Checked;
-                    else
-                        ((Button)target).PerformClick();
+                    Press(Controls(), rest);
                     break;
                 case "set":
                     SetGridCell(rest);
@@ -158,9 +154,23 @@ namespace ExampleHost
         /// <summary>The controls of the open windows, the last opened first.</summary>
         private static System.Collections.Generic.IEnumerable<Control> Controls()
         {
-            Func<Control, System.Collections.Generic.IEnumerable<Control>> all = null;
-            all = c => new[] { c }.Concat(c.Controls.Cast<Control>().SelectMany(x => all(x)));
-            return Application.OpenForms.Cast<Form>().Reverse().SelectMany(all).ToList();
+            return Application.OpenForms.Cast<Form>().Reverse().SelectMany(ControlsOf<Control>).ToList();
+        }
+
+        /// <summary>Clicks the enabled button, or ticks the check box, with that text.</summary>
+        public static void Press(System.Collections.Generic.IEnumerable<Control> controls, string text)
+        {
+            Control target = controls.First(x => x is ButtonBase && x.Text == text && x.Enabled);
+            if (target is CheckBox box)
+                box.Checked = !box.Checked;
+            else
+                ((Button)target).PerformClick();
+        }
+
+        /// <summary>The control and all the controls it holds, of that type.</summary>
+        public static System.Collections.Generic.IEnumerable<T> ControlsOf<T>(Control root)
+        {
+            return new[] { root }.Concat(root.Controls.Cast<Control>().SelectMany(ControlsOf<Control>)).OfType<T>();
         }
 
         /// <summary>set 'Sales'[Amount] Allocation Equal Allocation: a settings grid cell, by the text it shows.</summary>

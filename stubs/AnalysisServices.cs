@@ -76,7 +76,6 @@ namespace Microsoft.AnalysisServices
         private Excel.Workbook _workbook;
 
         public string SessionID { get; private set; }
-        public bool Connected { get; private set; }
         public NamedCollection<Database> Databases { get; } = new NamedCollection<Database>();
 
         public void Connect(string connectionString)
@@ -99,14 +98,12 @@ namespace Microsoft.AnalysisServices
             wb.Model.Sessions.Add(SessionID);
             Databases.Clear();
             Databases.Add(wb.Model.Database);
-            Connected = true;
         }
 
         public void Disconnect(bool endSession)
         {
             if (endSession && _workbook != null)
                 _workbook.Model.Sessions.Remove(SessionID);
-            Connected = false;
         }
 
         public void BeginTransaction()
@@ -134,12 +131,10 @@ namespace Microsoft.AnalysisServices
 
     public class Cube : NamedComponent
     {
-        public Cube(string id, string name, Database parent) : base(id, name)
+        public Cube(string id, string name) : base(id, name)
         {
-            Parent = parent;
         }
 
-        public Database Parent { get; private set; }
         public NamedCollection<CubeDimension> Dimensions { get; } = new NamedCollection<CubeDimension>();
         public NamedCollection<MdxScript> MdxScripts { get; } = new NamedCollection<MdxScript>();
         public NamedCollection<MeasureGroup> MeasureGroups { get; } = new NamedCollection<MeasureGroup>();
@@ -279,11 +274,19 @@ namespace Microsoft.AnalysisServices
         public string AttributeID { get; set; }
     }
 
-    public class RelationshipEndAttributeCollection : List<RelationshipEndAttribute>
+    /// <summary>Attributes referred to by ID.</summary>
+    public class AttributeReferences<T> : List<T>
     {
-        public RelationshipEndAttribute Add(string attributeId)
+        private readonly Func<string, T> _create;
+
+        internal AttributeReferences(Func<string, T> create)
         {
-            RelationshipEndAttribute a = new RelationshipEndAttribute { AttributeID = attributeId };
+            _create = create;
+        }
+
+        public T Add(string attributeId)
+        {
+            T a = _create(attributeId);
             Add(a);
             return a;
         }
@@ -292,7 +295,7 @@ namespace Microsoft.AnalysisServices
     public class RelationshipEnd
     {
         public string DimensionID { get; set; }
-        public RelationshipEndAttributeCollection Attributes { get; } = new RelationshipEndAttributeCollection();
+        public AttributeReferences<RelationshipEndAttribute> Attributes { get; } = new AttributeReferences<RelationshipEndAttribute>(id => new RelationshipEndAttribute { AttributeID = id });
         public Multiplicity Multiplicity { get; set; }
     }
 
@@ -322,20 +325,10 @@ namespace Microsoft.AnalysisServices
         public MeasureGroupAttributeType Type { get; set; }
     }
 
-    public class MeasureGroupAttributeCollection : List<MeasureGroupAttribute>
-    {
-        public MeasureGroupAttribute Add(string attributeId)
-        {
-            MeasureGroupAttribute a = new MeasureGroupAttribute { AttributeID = attributeId };
-            Add(a);
-            return a;
-        }
-    }
-
     public class ReferenceMeasureGroupDimension
     {
         public string CubeDimensionID { get; set; }
-        public MeasureGroupAttributeCollection Attributes { get; } = new MeasureGroupAttributeCollection();
+        public AttributeReferences<MeasureGroupAttribute> Attributes { get; } = new AttributeReferences<MeasureGroupAttribute>(id => new MeasureGroupAttribute { AttributeID = id });
         public string IntermediateCubeDimensionID { get; set; }
         public string IntermediateGranularityAttributeID { get; set; }
         public ReferenceDimensionMaterialization Materialization { get; set; }

@@ -42,8 +42,6 @@ namespace Microsoft.Office.Interop.Excel
         public bool EnableEvents { get; set; } = true;
         public bool ScreenUpdating { get; set; } = true;
 
-        public List<Workbook> Workbooks { get; } = new List<Workbook>();
-
         public Range ActiveCell
         {
             get
@@ -57,7 +55,6 @@ namespace Microsoft.Office.Interop.Excel
         // What the host does for the user.
         public Workbook Open(Workbook wb)
         {
-            Workbooks.Add(wb);
             if (!Workbook.Opened.Contains(wb)) Workbook.Opened.Add(wb);
             if (EnableEvents) WorkbookOpen?.Invoke(wb);
             return wb;
@@ -97,7 +94,6 @@ namespace Microsoft.Office.Interop.Excel
             if (EnableEvents) WorkbookBeforeClose?.Invoke(wb, ref cancel);
             if (!cancel)
             {
-                Workbooks.Remove(wb);
                 Workbook.Opened.Remove(wb);
                 if (_activeCell != null && _activeCell.Worksheet.Parent == wb) _activeCell = null;
             }

@@ -122,7 +122,7 @@ namespace Microsoft.Office.Interop.Excel
             if (Database == null)
             {
                 Database = new AS.Database(_workbook.Name, "Model");
-                AS.Cube cube = new AS.Cube("Model", "Model", Database);
+                AS.Cube cube = new AS.Cube("Model", "Model");
                 cube.MdxScripts.Add(new AS.MdxScript("MdxScript", "MdxScript"));
                 Database.Cubes.Add(cube);
             }

@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Windows.Forms;
+using ExampleHost;
 using RalbeNoCommon.Model;
 using Xunit;
 
@@ -15,12 +16,12 @@ namespace RalbeNo.Tests
             string[] listed = null;
             s.Answer(() => s.Ribbon.Click("Measures"), form =>
             {
-                ListBox list = Session.ControlsOf<ListBox>(form).Single();
+                ListBox list = Program.ControlsOf<ListBox>(form).Single();
                 listed = list.Items.Cast<object>().Select(x => x.ToString()).ToArray();
                 list.SelectedIndex = 0;
-                Session.ControlsOf<TextBox>(form).Single().Text = "SUM('Sales'[Weight])";
-                Session.ControlsOf<Button>(form).Single(x => x.Text == "Update").PerformClick();
-                Session.ControlsOf<Button>(form).Single(x => x.Text == "Close").PerformClick();
+                Program.ControlsOf<TextBox>(form).Single().Text = "SUM('Sales'[Weight])";
+                Program.ControlsOf<Button>(form).Single(x => x.Text == "Update").PerformClick();
+                Program.ControlsOf<Button>(form).Single(x => x.Text == "Close").PerformClick();
             });
 
             Assert.Equal(new[] { "Sum of Amount", "Sum of Weight" }, listed);

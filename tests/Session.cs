@@ -78,11 +78,7 @@ namespace RalbeNo.Tests
 
         internal void Press(string text)
         {
-            ButtonBase button = ControlsOf<ButtonBase>(Pane).Single(x => x.Text == text);
-            if (button is CheckBox box)
-                box.Checked = !box.Checked;
-            else
-                ((Button)button).PerformClick();
+            Program.Press(Program.ControlsOf<Control>(Pane), text);
         }
 
         /// <summary>Saves settings for the sample's Sales table through the pane, then commits them.</summary>
@@ -126,11 +122,6 @@ namespace RalbeNo.Tests
             {
                 timer.Dispose();
             }
-        }
-
-        internal static IEnumerable<T> ControlsOf<T>(Control root)
-        {
-            return new[] { root }.Concat(root.Controls.Cast<Control>().SelectMany(x => ControlsOf<Control>(x))).OfType<T>();
         }
     }
 }
