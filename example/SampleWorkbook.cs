@@ -26,7 +26,7 @@ namespace ExampleHost
 
             Excel.Worksheet pivot = wb.Worksheets.Add();
             pivot.Name = "Pivot";
-            new Excel.PivotTable(pivot.Range["A3"], "[Measures].[Sum of Amount]", "[Sales].[Region]", "[Sales].[Product]");
+            new Excel.PivotTable(pivot.Range["A3"], new[] { "[Measures].[Sum of Amount]" }, "[Sales].[Region]", "[Sales].[Product]");
             return wb;
         }
 

@@ -157,8 +157,10 @@ namespace Microsoft.Office.Interop.Excel
         {
             AS.Command cmd = new AS.Command { Text = commandText };
             XmlDocument doc = new XmlDocument();
-            cmd.Annotations.Add(new AS.Annotation("FullName", doc.CreateTextNode(name)));
-            cmd.Annotations.Add(new AS.Annotation("Table", doc.CreateTextNode(table)));
+            // Each annotation's value is an element holding the text, as AMO reads it from the model.
+            XmlNode Value(string text) { XmlElement e = doc.CreateElement("Value"); e.InnerText = text; return e; }
+            cmd.Annotations.Add(new AS.Annotation("FullName", Value(name)));
+            cmd.Annotations.Add(new AS.Annotation("Table", Value(table)));
             Database.Cubes[0].MdxScripts["MdxScript"].Commands.Add(cmd);
         }
 
@@ -256,21 +258,22 @@ namespace Microsoft.Office.Interop.Excel
         private readonly int _row, _column, _lastRow, _lastColumn;
 
         /// <summary>
-        /// Stand-in only: an OLAP pivot on the workbook's model with the measure in the values and the
-        /// hierarchies ([Table].[Column]) on rows, in tabular form with subtotals and a grand total.
+        /// Stand-in only: an OLAP pivot on the workbook's model with the measures in the values, a column
+        /// each, and the hierarchies ([Table].[Column]) on rows, in tabular form with subtotals and a grand total.
         /// </summary>
-        public PivotTable(Range topLeft, string measure, params string[] rowHierarchies)
+        public PivotTable(Range topLeft, string[] measures, params string[] rowHierarchies)
         {
             Parent = topLeft.Worksheet;
             Model model = Parent.Parent.Model;
             _cache = new PivotCache(Parent.Parent);
             _row = topLeft.Row;
             _column = topLeft.Column;
-            PivotField dataField = new PivotField(measure);
+            PivotField[] dataFields = measures.Select(x => new PivotField(x)).ToArray();
             var levels = rowHierarchies.Select(h => h.Trim('[', ']').Split(new[] { "].[" }, StringSplitOptions.None)).ToList();
             for (int i = 0; i < levels.Count; i++)
                 Put(_row, _column + i, XlPivotCellType.xlPivotCellPivotField, levels[i][1], null, null);
-            Put(_row, _column + levels.Count, XlPivotCellType.xlPivotCellDataField, measure.Split('[').Last().TrimEnd(']'), null, null);
+            for (int i = 0; i < measures.Length; i++)
+                Put(_row, _column + levels.Count + i, XlPivotCellType.xlPivotCellDataField, measures[i].Split('[').Last().TrimEnd(']'), null, null);
 
             int row = _row + 1;
             Action<int, string[]> layout = null;
@@ -285,18 +288,19 @@ namespace Microsoft.Office.Interop.Excel
                     if (level + 1 < levels.Count)
                         layout(level + 1, path);
                     else
-                        ValueRow(row++, levels, path, dataField, XlPivotCellType.xlPivotCellPivotItem, null);
+                        ValueRow(row++, levels, path, dataFields, XlPivotCellType.xlPivotCellPivotItem, null);
                     if (level + 1 < levels.Count)
-                        ValueRow(row++, levels, path, dataField, XlPivotCellType.xlPivotCellSubtotal, member + " Total");
+                        ValueRow(row++, levels, path, dataFields, XlPivotCellType.xlPivotCellSubtotal, member + " Total");
                 }
             };
             layout(0, new string[0]);
-            ValueRow(row, levels, new string[0], dataField, XlPivotCellType.xlPivotCellGrandTotal, "Grand Total");
+            ValueRow(row, levels, new string[0], dataFields, XlPivotCellType.xlPivotCellGrandTotal, "Grand Total");
             _lastRow = row;
-            _lastColumn = _column + levels.Count;
+            _lastColumn = _column + levels.Count + measures.Length - 1;
             MDX = "SELECT NON EMPTY Hierarchize({" + string.Join(" * ", rowHierarchies.Select(h => $"{h}.{h.Split('.').Last()}.AllMembers"))
-                + "}) DIMENSION PROPERTIES PARENT_UNIQUE_NAME,HIERARCHY_UNIQUE_NAME ON COLUMNS  FROM [Model] WHERE (" + measure
-                + ") CELL PROPERTIES VALUE, FORMAT_STRING, LANGUAGE, BACK_COLOR, FORE_COLOR, FONT_FLAGS";
+                + "}) DIMENSION PROPERTIES PARENT_UNIQUE_NAME,HIERARCHY_UNIQUE_NAME ON COLUMNS"
+                + (measures.Length == 1 ? "  FROM [Model] WHERE (" + measures[0] + ")" : $", {{{string.Join(",", measures)}}} ON ROWS  FROM [Model]")
+                + " CELL PROPERTIES VALUE, FORMAT_STRING, LANGUAGE, BACK_COLOR, FORE_COLOR, FONT_FLAGS";
             Parent.PivotTables.Add(this);
             Update();
         }
@@ -344,7 +348,7 @@ namespace Microsoft.Office.Interop.Excel
             return new PivotCell(XlPivotCellType.xlPivotCellPivotItem, null, null);
         }
 
-        private void ValueRow(int row, List<string[]> levels, string[] keys, PivotField dataField, XlPivotCellType labelType, string label)
+        private void ValueRow(int row, List<string[]> levels, string[] keys, PivotField[] dataFields, XlPivotCellType labelType, string label)
         {
             for (int i = 0; i < levels.Count; i++)
             {
@@ -352,7 +356,8 @@ namespace Microsoft.Office.Interop.Excel
                 Put(row, _column + i, labelType, caption, null, null);
             }
             string members = string.Join(",", levels.Select((x, i) => i < keys.Length ? $"[{x[0]}].[{x[1]}].&[{keys[i]}]" : $"[{x[0]}].[{x[1]}].[All]"));
-            Put(row, _column + levels.Count, XlPivotCellType.xlPivotCellValue, null, dataField, $"({dataField.SourceName},{members})");
+            for (int i = 0; i < dataFields.Length; i++)
+                Put(row, _column + levels.Count + i, XlPivotCellType.xlPivotCellValue, null, dataFields[i], $"({dataFields[i].SourceName},{members})");
         }
 
         private void Put(int row, int column, XlPivotCellType type, string caption, PivotField dataField, string mdx)

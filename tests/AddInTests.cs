@@ -62,6 +62,8 @@ namespace RalbeNo.Tests
 
             s.Answer(() => s.Ribbon.Click("Measures"));
             Assert.Contains("PowerPivot not running!", s.Messages);
+            s.Answer(() => s.Ribbon.Click("Settings"));
+            Assert.False(s.Ribbon.Pressed("Settings"));
         }
     }
 }

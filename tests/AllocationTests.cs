@@ -54,6 +54,14 @@ namespace RalbeNo.Tests
             leaves = new double[] { 10, 30 };
             WeightedAllocation.Allocate(leaves, new[] { double.NaN, double.NaN }, 60, 0);
             Assert.Equal(new double[] { 20, 0 }, leaves);
+
+            // Out of delta mode they give the new values: split anew, or incremented evenly.
+            leaves = new double[] { 10, 30 };
+            WeightedAllocation.Allocate(leaves, new[] { double.NaN, double.NaN }, 60, 0, false);
+            Assert.Equal(new double[] { 30, 30 }, leaves);
+            leaves = new double[] { 10, 30 };
+            WeightedIncrement.Allocate(leaves, new[] { double.NaN, double.NaN }, 60, 0, false);
+            Assert.Equal(new double[] { 20, 40 }, leaves);
         }
 
         [Fact]

@@ -15,6 +15,7 @@ namespace RalbeNo.Tests
                 "([Measures].[Sum of Amount],[Sales].[Region].DEFAULTMEMBER, [Sales].[Product].&[A]]B])".MDXMembersOf().ToArray());
             Assert.Throws<FormatException>(() => "([Sales].[Region].&[North]".MDXMembersOf().ToList());
             Assert.Throws<FormatException>(() => "[Sales].[Region].&[North])".MDXMembersOf().ToList());
+            Assert.Throws<FormatException>(() => "([Sales].[Region].&[North)".MDXMembersOf().ToList());
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System.Linq;
+using RalbeNoCommon;
 using RalbeNoCommon.Model;
 using Xunit;
 using Excel = Microsoft.Office.Interop.Excel;
@@ -70,6 +71,32 @@ namespace RalbeNo.Tests
             Edit(s, "Pivot!C4", 150);
             Assert.Equal(new object[] { "North", "Apples", 150.0, "North.Apples" }, Rows(s)[0]);
             Assert.Equal(2, Rows(s).Length);
+
+            // A cleared cell is refused as a null allocation, and the pivot shows its value again.
+            s.Answer(() => s.App.Type(s["Pivot!C5"], null));
+            Assert.Contains(s.Messages, x => x.Contains("null allocation."));
+            Assert.Equal(200.0, s["Pivot!C5"].Value2);
+            Assert.True(s["Pivot!C5"].PivotTable.PivotCache().EnableRefresh);
+        }
+
+        [Fact]
+        public void AnEditOverTwoMeasuresWritesEachWithItsOwnSettings()
+        {
+            Excel.Workbook wb = ExampleHost.SampleWorkbook.Create(new Excel.Application(), Session.NewName());
+            Excel.Worksheet both = wb.Worksheets.Add();
+            both.Name = "Both";
+            new Excel.PivotTable(both.Range["A3"], new[] { "[Measures].[Sum of Amount]", "[Measures].[Sum of Weight]" }, "[Sales].[Region]", "[Sales].[Product]");
+            Session s = new Session(wb);
+            s.Ribbon.Click("Settings");
+            s.Set("'Sales'[Weight]", ColumnWritebackType.Editable, allocation: AllocationMode.EQUAL_ALLOCATION, measure: "Sum of Weight");
+            s.Prepare();
+            s.Ribbon.Click("Writeback");
+
+            s.App.Select(s["Both!C4:D4"]);
+            s.Messages.Clear();
+            s.Answer(() => s.App.Type(s["Both!C4:D4"], new object[,] { { 120.0, 4.0 } }));
+            Assert.Empty(s.Messages);
+            Assert.Equal(new[] { new object[] { "North", "Apples", 20.0, 3.0, "North.Apples" } }, Rows(s));
         }
 
         [Fact]

@@ -464,8 +464,8 @@ namespace RalbeNoInternal
                 if( cmd.Annotations.Contains("FullName") && 
                     cmd.Annotations.Contains("Table") )
                 {
-                    if( cmd.Annotations["FullName"].Value.Value == columnName &&
-                        cmd.Annotations["Table"].Value.Value == tableName )
+                    if( cmd.Annotations["FullName"].Value.InnerText == columnName &&
+                        cmd.Annotations["Table"].Value.InnerText == tableName )
                     {
                         cmd.Text = formulaText;
                         // Only the first matching command is updated; if none matches, the script

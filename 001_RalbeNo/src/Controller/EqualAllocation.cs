@@ -94,7 +94,7 @@ namespace RalbeNo.Controller
             if (double.IsNaN(sum))
             {
                 // A NaN in the weights sends the whole newValue through an even split instead.
-                EqualAllocation.Allocate(leaves, newValue, scale);
+                EqualAllocation.Allocate(leaves, newValue, scale, delta);
                 return;
             }
 
@@ -160,8 +160,8 @@ namespace RalbeNo.Controller
             // get replicate values if non-numeric value exists in weights, which means replication is required.
             if (double.IsNaN(sum))
             {
-                // A NaN in the weights sends the whole newValue through an even split instead.
-                EqualAllocation.Allocate(leaves, newValue, scale);
+                // Weights that are all NaN send the change through an even increment instead.
+                EqualIncrement.Allocate(leaves, newValue, scale, deltaOut);
                 return;
             }
 

@@ -79,6 +79,8 @@ namespace RalbeNo.Controller
                 }
                 if (state == 1)
                 {
+                    if (c == '\0')
+                        throw new FormatException();
                     if (c == ']')
                     {
                         state = 2;

@@ -570,7 +570,7 @@ namespace RalbeNo.Controller
                 _WbkSheetsVisible = value;
 
                 // show wbk sheets
-                foreach(Worksheet wks in _workbook.Sheets)
+                foreach(Worksheet wks in _workbook.Worksheets)
                 {
                     CustomProperty p = CustomPropertiesManager.GetProperty(wks, "SHEET_WBKTABLE", false);
                     if (p != null)
@@ -653,7 +653,8 @@ namespace RalbeNo.Controller
                         _ucsettingTaskPane.Width = 600;
                     }
 
-                    EnsureModel();
+                    if (!EnsureModel())
+                        return;
 
                     if (_refreshGrid)
                     {
@@ -1389,7 +1390,7 @@ namespace RalbeNo.Controller
         {
             Dictionary<string, ListObject> result = new Dictionary<string, ListObject>();
 
-            foreach (Worksheet wks in _workbook.Sheets)
+            foreach (Worksheet wks in _workbook.Worksheets)
             {
                 CustomProperty p = CustomPropertiesManager.GetProperty(wks, "SHEET_WBKTABLE", false);
                 if (p != null)

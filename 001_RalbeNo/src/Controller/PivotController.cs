@@ -148,9 +148,8 @@ namespace RalbeNo.Controller
                 string pivotMDX = _pivotTable.MDX;
                 int Columns = Target.Cells.Columns.Count;
                 int Rows = Target.Cells.Rows.Count;
-                Master.DataChanges dataChanges = new Master.DataChanges();
-                dataChanges.PivotMDX = pivotMDX;
-                string MeasureGroup = null;
+                // The changes are filed per measure, so each is written with its own settings.
+                Dictionary<string, Master.DataChanges> measureChanges = new Dictionary<string, Master.DataChanges>();
                 for (int i = 1; i <= Columns; i++)
                     for (int q = 1; q <= Rows; q++)
                     {
@@ -162,21 +161,27 @@ namespace RalbeNo.Controller
                             UndoPending();
                             return;
                         }
-                        if (MeasureGroup == null)
-                            MeasureGroup = pivotCell.DataField.SourceName;
+                        string MeasureGroup = pivotCell.DataField.SourceName;
+                        if (!measureChanges.ContainsKey(MeasureGroup))
+                            measureChanges.Add(MeasureGroup, new Master.DataChanges() { PivotMDX = pivotMDX });
                         string MDXCellSet = pivotCell.MDX;
-                        // Value2 is cast straight to double, so an empty or text cell throws here.
-                        double NewValue = Target.Cells[q, i].Value2;
-                        dataChanges.Add(MDXCellSet, NewValue);
+                        // An empty or text cell gives NaN, which the allocation refuses as a null
+                        // allocation.
+                        double NewValue = Target.Cells[q, i].Value2 is double value ? value : double.NaN;
+                        measureChanges[MeasureGroup].Add(MDXCellSet, NewValue);
                     }
                 // Repeated edits to the same measure are merged into the existing pending set, not
                 // replaced.
-                if (_dataChanges.ContainsKey(MeasureGroup))
+                foreach (string MeasureGroup in measureChanges.Keys)
                 {
-                    _dataChanges[MeasureGroup].Merge(dataChanges);
+                    Master.DataChanges dataChanges = measureChanges[MeasureGroup];
+                    if (_dataChanges.ContainsKey(MeasureGroup))
+                    {
+                        _dataChanges[MeasureGroup].Merge(dataChanges);
+                    }
+                    else
+                        _dataChanges.Add(MeasureGroup, dataChanges);
                 }
-                else
-                    _dataChanges.Add(MeasureGroup, dataChanges);
 
                 // When changes are calculated manually, the edits stay pending and cache refresh
                 // stays off until Calculate is called.

@@ -166,7 +166,7 @@ namespace RalbeNo.Utility
             public void Close()
             {
                 // Close can be called more than once; after it, _rs is null and every other member
-                // fails its assert or throws.
+                // but IsClosed fails its assert or throws.
                 if (_rs != null && _rs.State == 1)
                     _rs.Close();
                 _rs = null;
@@ -195,8 +195,8 @@ namespace RalbeNo.Utility
             }
             public bool IsClosed
             {
-                // Reports closed at end of data, not when Close was called.
-                get { return (_rs.EOF); }
+                // Reports closed at end of data and after Close.
+                get { return (_rs == null || _rs.EOF); }
             }
             public bool NextResult()
             {

@@ -106,13 +106,14 @@ namespace RalbeNo.Utility
                 if (disposing)
                 {
                     // Dispose managed resources.
+                    // Enable touches the Excel application, so the finalizer thread does not call it.
+                    Enable();
                 }
 
                 // Call the appropriate methods to clean up 
                 // unmanaged resources here.
                 // If disposing is false, 
                 // only the following code is executed.
-                Enable();
                 
                 // Note disposing has been done.
                 disposed = true;
