@@ -46,10 +46,13 @@ namespace RalbeNo.Tests
         [Fact]
         public void NaNWeightsKeepTheirLeafOrSplitEvenly()
         {
-            // A leaf without a weight keeps its value, and the others share what is left.
+            // A leaf without a weight keeps its value (no change), and the others share what is left.
             double[] leaves = { 10, 20, 30 };
             WeightedAllocation.Allocate(leaves, new[] { 1, double.NaN, 1 }, 100, 0);
-            Assert.Equal(new double[] { 30, 20, 10 }, leaves);
+            Assert.Equal(new double[] { 30, double.NaN, 10 }, leaves);
+            leaves = new double[] { 10, 20, 30 };
+            WeightedIncrement.Allocate(leaves, new[] { 1, double.NaN, 1 }, 100, 0);
+            Assert.Equal(new double[] { 20, double.NaN, 20 }, leaves);
 
             leaves = new double[] { 10, 30 };
             WeightedAllocation.Allocate(leaves, new[] { double.NaN, double.NaN }, 60, 0);

@@ -115,8 +115,8 @@ namespace RalbeNo.Controller
             // allocate
             //  calculate sum of the leaf values which are not allocated.
             double nonAlloc = Double.NaN;
-            // Leaves whose weight is NaN keep their value. Their sum is taken out of newValue so
-            // the weighted leaves share only the remainder.
+            // Leaves whose weight is NaN keep their value (in delta mode NaN, no change). Their sum
+            // is taken out of newValue so the weighted leaves share only the remainder.
             for (int n = 0; n < leaves.Length; n++)
                 if (double.IsNaN(weights[n]))
                     nonAlloc = BMath.Add(nonAlloc, leaves[n]);
@@ -134,6 +134,8 @@ namespace RalbeNo.Controller
                         leaves[n] = BMath.Subtract((newValue * (weights[n] / sum)), leaves[n]);
                     else
                         leaves[n] = newValue * (weights[n] / sum);
+                else if (delta)
+                    leaves[n] = double.NaN;
             }
 
             // round the result.
@@ -206,6 +208,8 @@ namespace RalbeNo.Controller
                         leaves[n] = changed * (weights[n] / sum);
                     else
                         leaves[n] = leaves[n] + changed * (weights[n] / sum);
+                else if (deltaOut)
+                    leaves[n] = double.NaN;
             }
 
             // round the result.
