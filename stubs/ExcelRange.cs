@@ -247,10 +247,12 @@ namespace Microsoft.Office.Interop.Excel
             get { return PivotTable.CellAt(R1, C1); }
         }
 
-        /// <summary>Text that reads as a number is stored as one, as when typed into a cell.</summary>
+        /// <summary>A number is stored as a double, as Excel does, and so is text that reads as a number, as when typed into a cell.</summary>
         private static object AsTyped(object value)
         {
             double d;
+            if (value is int i)
+                return (double)i;
             if (value is string s && double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out d))
                 return d;
             return value;

@@ -27,7 +27,7 @@ namespace RalbeNo.Tests
             return WbkTable(s).ListRows.Skip(1).Select(x => ((object[,])x.Range.Value2).Cast<object>().ToArray()).ToArray();
         }
 
-        private static void Edit(Session s, string address, double value)
+        private static void Edit(Session s, string address, object value)
         {
             s.App.Select(s[address]);
             s.Messages.Clear();
@@ -92,10 +92,7 @@ namespace RalbeNo.Tests
             s.Prepare();
             s.Ribbon.Click("Writeback");
 
-            s.App.Select(s["Both!C4:D4"]);
-            s.Messages.Clear();
-            s.Answer(() => s.App.Type(s["Both!C4:D4"], new object[,] { { 120.0, 4.0 } }));
-            Assert.Empty(s.Messages);
+            Edit(s, "Both!C4:D4", new object[,] { { 120.0, 4.0 } });
             Assert.Equal(new[] { new object[] { "North", "Apples", 20.0, 3.0, "North.Apples" } }, Rows(s));
         }
 
