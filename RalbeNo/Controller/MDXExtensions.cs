@@ -138,9 +138,9 @@ namespace RalbeNo.Controller
             Debug.Assert(!String.IsNullOrEmpty(member));
             // Splitting on every dot breaks names that contain a dot; the first segment is taken
             // as the dimension.
-            string[] pathes = member.Split(new char[] { '.' });
-            Debug.Assert((pathes.Length > 1));
-            return String.Format("{0}", pathes[0]);
+            string[] segments = member.Split(new char[] { '.' });
+            Debug.Assert((segments.Length > 1));
+            return String.Format("{0}", segments[0]);
             
         }
         /// <summary>
@@ -150,9 +150,9 @@ namespace RalbeNo.Controller
         public static string MDXHierarchyOf(this string member)
         {
             Debug.Assert(!String.IsNullOrEmpty(member));
-            string[] pathes = member.Split(new char[] { '.' });
-            Debug.Assert((pathes.Length > 1));
-            return String.Format("{0}.{1}", pathes[0], pathes[1]);
+            string[] segments = member.Split(new char[] { '.' });
+            Debug.Assert((segments.Length > 1));
+            return String.Format("{0}.{1}", segments[0], segments[1]);
 
         }
         /// <summary>
@@ -162,9 +162,9 @@ namespace RalbeNo.Controller
         public static string MDXLevelOf(this string member)
         {
             Debug.Assert(!String.IsNullOrEmpty(member));
-            string[] pathes = member.Split(new char[] { '.' });
-            Debug.Assert((pathes.Length > 2));
-            return String.Format("{0}.{1}.{2}", pathes[0], pathes[1], pathes[2]);
+            string[] segments = member.Split(new char[] { '.' });
+            Debug.Assert((segments.Length > 2));
+            return String.Format("{0}.{1}.{2}", segments[0], segments[1], segments[2]);
         }
 
         /// <summary>

@@ -144,27 +144,25 @@ namespace RalbeNo.Controller
                 
                 // Value2 of a single list row is a 1-based two-dimensional array with exactly one
                 // row. The assert checks that its lower and upper row bounds are equal.
-                Array headerRow = _wbkListObject.ListRows[1].Range.Value2 as Array;
-                int _1stRow = headerRow.GetLowerBound(0);
-                int _lastRow = headerRow.GetUpperBound(0);
+                Array firstListRow = _wbkListObject.ListRows[1].Range.Value2 as Array;
+                int _1stRow = firstListRow.GetLowerBound(0);
+                int _lastRow = firstListRow.GetUpperBound(0);
                 Debug.Assert(_1stRow == _lastRow);
-                // Despite the names, _lastColIDX holds the lower column bound and _1stColIDX the
-                // upper one. The loop below copies every column except the upper one, and the
-                // upper one is the hash key.
-                int _lastColIDX = headerRow.GetLowerBound(1);
-                int _1stColIDX = headerRow.GetUpperBound(1);
+                // The loop below copies every column except the last one, which is the hash key.
+                int _1stColIDX = firstListRow.GetLowerBound(1);
+                int _lastColIDX = firstListRow.GetUpperBound(1);
 
                 int _numCol = _wbkListObject.ListColumns.Count;
-                Debug.Assert(_numCol == _1stColIDX - _lastColIDX + 1);
+                Debug.Assert(_numCol == _lastColIDX - _1stColIDX + 1);
                 foreach(ListRow lr in _wbkListObject.ListRows)
                 {
                     Array tuple = lr.Range.Value2 as Array;
                     // Each row keeps _numCol - 1 values so that it has the same width as the
                     // _addressOfRow range written in Update.
                     object[,] row = new object[1, _numCol - 1];
-                    for (int i = _lastColIDX; i < _1stColIDX; i++)
-                        row[0, i - _lastColIDX] = tuple.GetValue(_1stRow, i);
-                    string hkey = Convert.ToString(tuple.GetValue(_1stRow, _1stColIDX));
+                    for (int i = _1stColIDX; i < _lastColIDX; i++)
+                        row[0, i - _1stColIDX] = tuple.GetValue(_1stRow, i);
+                    string hkey = Convert.ToString(tuple.GetValue(_1stRow, _lastColIDX));
                     LinkedTableRow tlr = new LinkedTableRow(row);
                     _rows.Add(tlr);
                     // The index in _rows is the list row number minus one, and Update relies on
@@ -285,7 +283,7 @@ namespace RalbeNo.Controller
             private string _measure;
             private int _numKeys;
             private int _numValues;
-            private string _wbkTale;
+            private string _wbkTable;
             private SortedDictionary<string, object[]> _outputs = new SortedDictionary<string, object[]>();
             private HashSet<int> _changePosition = new HashSet<int>();
 
@@ -315,7 +313,7 @@ namespace RalbeNo.Controller
                 }
                 else if (wbkTable != null && measure == null)
                 {
-                    _wbkTale = wbkTable;
+                    _wbkTable = wbkTable;
                     WritebackSettingExt we = _parent._writebackSettingExts.Where(x => x.Value.WbkTable == wbkTable).First().Value;
                     _numKeys = we.AttributeMembers.Count;
                     string table = we.Table;
@@ -344,7 +342,7 @@ namespace RalbeNo.Controller
               
                 // Outputs belonging to another writeback table are ignored, so the same
                 // per-measure output can be offered to every table output.
-                if (_parent._writebackSettingExts[output.Measure].WbkTable != _wbkTale)
+                if (_parent._writebackSettingExts[output.Measure].WbkTable != _wbkTable)
                     return;
 
                 _changePosition.Add(output.Pos);
@@ -374,7 +372,7 @@ namespace RalbeNo.Controller
 
             internal bool AddRow(object[] keys, double value)
             { 
-              Debug.Assert(_wbkTale == null);
+              Debug.Assert(_wbkTable == null);
               Debug.Assert(keys != null);
               Debug.Assert(keys.Length == _numKeys);
               Debug.Assert(!double.IsNaN(value));
@@ -768,11 +766,11 @@ namespace RalbeNo.Controller
                         string t, a;
                         if (Column.ParseFullName(wbsr.SourceColumn, out t, out a))
                         {
-                            Table ae = _model.GetTableByName(t);
-                            if(ae != null)
+                            Table sourceTable = _model.GetTableByName(t);
+                            if(sourceTable != null)
                             {
-                                Column cas = ae.GetColumnByName(a);
-                                if(cas != null)
+                                Column sourceColumn = sourceTable.GetColumnByName(a);
+                                if(sourceColumn != null)
                                 {
                                     dgvr.Cells[_ucControl.TypeIndex].Value = ColumnWritebackType.Granularity;
                                     dgvr.Cells[_ucControl.SourceIndex].Value = wbsr.SourceColumn;
@@ -865,9 +863,9 @@ namespace RalbeNo.Controller
                 List<WritebackSettingRow> list = new List<WritebackSettingRow>();
                 list.AddRange(_writebackSettings.Select(x => x.Value));
 
-                string writer = GetXML(list);
+                string xml = GetXML(list);
 
-                CustomPropertiesManager.SetProperty(this._workbook, "SETTINGS", writer);
+                CustomPropertiesManager.SetProperty(this._workbook, "SETTINGS", xml);
                 MessageBox.Show("Settings saved!");
             }
             finally
@@ -1324,11 +1322,11 @@ namespace RalbeNo.Controller
             string _end = GetExcelColumnName(cell.Column);
             string _address = $"$A$1:${_end}$2";
 
-            Range range2 = wbkSheet.Range[_address];
+            Range tableRange = wbkSheet.Range[_address];
 
             // ListObjects
             string _table = g.Key;
-            ListObject wbkListObject = wbkSheet.ListObjects.AddEx(XlListObjectSourceType.xlSrcRange, range2,
+            ListObject wbkListObject = wbkSheet.ListObjects.AddEx(XlListObjectSourceType.xlSrcRange, tableRange,
                 XlListObjectHasHeaders: XlYesNoGuess.xlYes);
             listObjectName = GetWbkTableName(_table);
             wbkListObject.Name = listObjectName;
@@ -1336,15 +1334,15 @@ namespace RalbeNo.Controller
             // The _HKEY_ template cell gets an R1C1 formula built from the key column names, so
             // rows added to the table compute their own key.
             hkFormulaR1C1 = Column.GetFormulaR1C1ForHashKey(allList);
-            Range Cell = wbkSheet.Range[$"${_end}$2"];
-            Cell.FormulaR1C1 = $"={hkFormulaR1C1}";
+            Range hkeyCell = wbkSheet.Range[$"${_end}$2"];
+            hkeyCell.FormulaR1C1 = $"={hkFormulaR1C1}";
 
             // configure value columns
             foreach (string column in measList)
             {
                 string _rng1 = $"{column}1:{column}2";
-                Range range3 = wbkSheet.Range[_rng1];
-                range3.NumberFormat = "0.00";
+                Range valueColumnRange = wbkSheet.Range[_rng1];
+                valueColumnRange.NumberFormat = "0.00";
             }
         }
 
@@ -1522,7 +1520,7 @@ namespace RalbeNo.Controller
                 ListObject _wbkListObject = _wbkTables[table];
 
                 List<string> attr = GetAttributeMembers(table);
-                string attibsAsRows = string.Join(" * ", attr);
+                string attribsAsRows = string.Join(" * ", attr);
                 string attribs = string.Join(", ", attr.Select(x => x.Replace(".members", ".key")));
 
                 int pos = GetDataFieldPosition(table, Column.ParseName(column));
@@ -1540,7 +1538,7 @@ namespace RalbeNo.Controller
                         Scale = scale,
                         WbkTable = wbkTable,
                         AttributeMembers = attr,
-                        CrossMembers = attibsAsRows,
+                        CrossMembers = attribsAsRows,
                         SetOfKeys = attribs,
                         DataFieldPosition = pos,
                         wbkListObject = _wbkListObject
@@ -1616,17 +1614,17 @@ namespace RalbeNo.Controller
 
             List<string> attr = wss.AttributeMembers;
 
-            string attibsAsRows = wss.CrossMembers;
+            string attribsAsRows = wss.CrossMembers;
             string attribs = wss.SetOfKeys;
             int numKeys = attr.Count;
 
             string MASTER_QUERY2 = MASTER_QUERY;
             string aQuery = string.Format(MASTER_QUERY2, measure, (wsr.WeigthExpression == null) ? "NULL" : wsr.WeigthExpression, 
-                attibsAsRows, "@TUPLE", attribs, origin);
+                attribsAsRows, "@TUPLE", attribs, origin);
 
             string MASTER_QUERY_ALL2 = MASTER_QUERY_ALL;
-            string aQuery2 = string.Format(MASTER_QUERY_ALL2, measure, (wsr.WeigthExpression == null) ? "NULL" : wsr.WeigthExpression, 
-                attibsAsRows, attribs, origin);
+            string aQueryAll = string.Format(MASTER_QUERY_ALL2, measure, (wsr.WeigthExpression == null) ? "NULL" : wsr.WeigthExpression, 
+                attribsAsRows, attribs, origin);
 
             int nAttributes = wss.AttributeMembers.Count;
             WritebackOutput outputs = new WritebackOutput(this, null, measure);
@@ -1636,17 +1634,16 @@ namespace RalbeNo.Controller
                 // like other members. They are then filtered out by their "[Measures].[" prefix.
                 string tuple = change.Key.Trim().Replace("[Measures]", "[Measures].[Measures]");
 
-                IEnumerable<string> hierarchies = tuple.MDXMembersOf().Where(x => !x.StartsWith("[Measures].["));
+                IEnumerable<string> members = tuple.MDXMembersOf().Where(x => !x.StartsWith("[Measures].["));
 
-                string _query = aQuery2;
+                string _query = aQueryAll;
                 // Only hierarchies that contribute exactly one member to the tuple are used to
                 // narrow the query through exists. If there are none, the unfiltered query stays
                 // in place.
-                IEnumerable<IGrouping<string, string>> y = hierarchies.GroupBy(x => x.MDXHierarchyOf()).Where(z => z.Count() == 1);
-                int yc = y.Count();
-                if (yc > 0)
+                IEnumerable<IGrouping<string, string>> singleMemberHierarchies = members.GroupBy(x => x.MDXHierarchyOf()).Where(z => z.Count() == 1);
+                if (singleMemberHierarchies.Count() > 0)
                 {
-                    string clause = $"({string.Join(", ", y.Select(x => x.First()))})";
+                    string clause = $"({string.Join(", ", singleMemberHierarchies.Select(x => x.First()))})";
                     _query = aQuery.Replace("@TUPLE", clause);
                 }
 

@@ -161,26 +161,26 @@ namespace RalbeNo.Controller
                             UndoPending();
                             return;
                         }
-                        string MeasureGroup = pivotCell.DataField.SourceName;
-                        if (!measureChanges.ContainsKey(MeasureGroup))
-                            measureChanges.Add(MeasureGroup, new Master.DataChanges() { PivotMDX = pivotMDX });
+                        string measure = pivotCell.DataField.SourceName;
+                        if (!measureChanges.ContainsKey(measure))
+                            measureChanges.Add(measure, new Master.DataChanges() { PivotMDX = pivotMDX });
                         string MDXCellSet = pivotCell.MDX;
                         // An empty or text cell gives NaN, which the allocation refuses as a null
                         // allocation.
                         double NewValue = Target.Cells[q, i].Value2 is double value ? value : double.NaN;
-                        measureChanges[MeasureGroup].Add(MDXCellSet, NewValue);
+                        measureChanges[measure].Add(MDXCellSet, NewValue);
                     }
                 // Repeated edits to the same measure are merged into the existing pending set, not
                 // replaced.
-                foreach (string MeasureGroup in measureChanges.Keys)
+                foreach (string measure in measureChanges.Keys)
                 {
-                    Master.DataChanges dataChanges = measureChanges[MeasureGroup];
-                    if (_dataChanges.ContainsKey(MeasureGroup))
+                    Master.DataChanges dataChanges = measureChanges[measure];
+                    if (_dataChanges.ContainsKey(measure))
                     {
-                        _dataChanges[MeasureGroup].Merge(dataChanges);
+                        _dataChanges[measure].Merge(dataChanges);
                     }
                     else
-                        _dataChanges.Add(MeasureGroup, dataChanges);
+                        _dataChanges.Add(measure, dataChanges);
                 }
 
                 // When changes are calculated manually, the edits stay pending and cache refresh

@@ -154,7 +154,7 @@ namespace RalbeNo.Utility
             /// Marks that Read has not been called yet, so the first Read moves to the first row
             /// and does not skip it.
             /// </summary>
-            private bool __BOF = true;
+            private bool _bof = true;
             #region Constructor
             internal AdodbDataReader(Recordset rs)
             {
@@ -207,9 +207,9 @@ namespace RalbeNo.Utility
                 Debug.Assert(_rs != null);
                 if (!_rs.EOF)
                 {
-                    if (__BOF)
+                    if (_bof)
                     {
-                        __BOF = false;
+                        _bof = false;
                         _rs.MoveFirst();
                     }
                     else
