@@ -11,7 +11,6 @@ namespace RalbeNoCommon
             Uri uri = new Uri(System.Reflection.Assembly.GetExecutingAssembly().CodeBase);
             var path = System.IO.Path.GetDirectoryName(uri.LocalPath);
             System.Reflection.Assembly assembly = System.Reflection.Assembly.LoadFrom(System.IO.Path.Combine(path, "aw4pInternal.dll"));
-            var types = assembly.GetTypes();
             // Create an instance of the analysis services class dynamically
             return assembly.CreateInstance("RalbeNoInternal.AnalysisServices") as IAnalysisServices;
 

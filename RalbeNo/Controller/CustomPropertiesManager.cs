@@ -42,14 +42,12 @@ namespace RalbeNo.Controller
 
             Excel.Worksheet firstws = null;
 
-            Excel.CustomProperty prop = null;
-
             // The first worksheet that carries the rootsheet property wins. If none carries it,
             // the first worksheet in enumeration order is returned and becomes the place where
             // properties are read and written.
             foreach (Excel.Worksheet ws in workbook.Worksheets)
             {
-                if ((prop = GetProperty(ws, ROOTSHEET, false)) != null)
+                if (GetProperty(ws, ROOTSHEET, false) != null)
                     return ws;
 
                 if (firstws == null)
@@ -87,9 +85,7 @@ namespace RalbeNo.Controller
 
             // A newly created property starts with an empty value, and SetProperty overwrites it
             // straight after.
-            string data = string.Empty;
-
-            Excel.CustomProperty ret = worksheet.CustomProperties.Add(tname, data);
+            Excel.CustomProperty ret = worksheet.CustomProperties.Add(tname, string.Empty);
 
             Debug.Assert(ret != null);
 

@@ -140,7 +140,7 @@ namespace RalbeNo.Controller
             // as the dimension.
             string[] segments = member.Split(new char[] { '.' });
             Debug.Assert((segments.Length > 1));
-            return String.Format("{0}", segments[0]);
+            return segments[0];
             
         }
         /// <summary>

@@ -449,7 +449,7 @@ namespace RalbeNo.Controller
             this.Id = Guid.NewGuid();
 
             // rootsheet
-            CustomProperty p = CustomPropertiesManager.GetProperty(_workbook, "rootsheet", true);
+            CustomPropertiesManager.GetProperty(_workbook, "rootsheet", true);
             // Every Master writes a fresh ID into the workbook.
             CustomPropertiesManager.SetProperty(Wb, "ID", Id.ToString());
 
@@ -882,21 +882,13 @@ namespace RalbeNo.Controller
 
         private bool CheckIsPreparedWorkbook()
         {
-            Workbook wb = _workbook;
-            Version v = new Version(1, 0, 0, 0);
-
             // A workbook counts as prepared only when its RUNNING custom property converts to
             // true.
-            CustomProperty p = CustomPropertiesManager.GetProperty(wb, "RUNNING", false);
+            CustomProperty p = CustomPropertiesManager.GetProperty(_workbook, "RUNNING", false);
             if (p == null)
                 return false;
 
-            if (Convert.ToBoolean(p.Value) == true)
-            {
-            }
-            else return false;
-
-            return true;
+            return Convert.ToBoolean(p.Value);
         }
 
         public static object GetObject(string source, Type type)
@@ -1036,8 +1028,7 @@ namespace RalbeNo.Controller
                     // new GUID tag.
                     if (string.IsNullOrEmpty(pivotTable.Tag))
                     {
-                        Guid g = Guid.NewGuid();
-                        pivotTable.Tag = g.ToString();
+                        pivotTable.Tag = Guid.NewGuid().ToString();
                         PivotController pc = new PivotController(this, pivotTable);
                         _pivotControllers.Add(pivotTable.Tag, pc);
                         Current = pc;
@@ -1060,8 +1051,7 @@ namespace RalbeNo.Controller
                 }
                 else if (string.IsNullOrEmpty(pivotTable.Tag))
                 {
-                    Guid g = Guid.NewGuid();
-                    pivotTable.Tag = g.ToString();
+                    pivotTable.Tag = Guid.NewGuid().ToString();
                     PivotController pc = new PivotController(this, pivotTable);
                     _pivotControllers.Add(pivotTable.Tag, pc);
 
@@ -1177,8 +1167,7 @@ namespace RalbeNo.Controller
             {
                 // Counts tables holding more than one cached row, since the first row of each
                 // table is the template row and does not count as a change.
-                int cacheCount = _cache.Where(x => x.Value.Rows.Count > 1).Count();
-                return cacheCount > 0;
+                return _cache.Where(x => x.Value.Rows.Count > 1).Count() > 0;
             }
         }
 
@@ -1259,12 +1248,11 @@ namespace RalbeNo.Controller
             string modelname = string.Format("AW4PConnection {0}", listObjectName);
             string description = string.Format("AW4PConnection {0}", listObjectName);
             string connectionstring = string.Format("WORKSHEET;{0}", _workbook.FullName);
-            object _type = XlCmdType.xlCmdExcel;
             // The connection reads the named table from this workbook's own worksheets. The two
             // trailing true arguments ask Excel to create a model connection and import
             // relationships.
             connections.Add2(modelname, description, connectionstring, 
-                string.Format("{0}!{1}", _workbook.Name, listObjectName), _type, true, true);
+                string.Format("{0}!{1}", _workbook.Name, listObjectName), XlCmdType.xlCmdExcel, true, true);
         }
 
         /// <summary>
@@ -1281,10 +1269,9 @@ namespace RalbeNo.Controller
 
             foreach (WritebackSettingRow wbsr in g)
             {
-                WritebackSettingRow wbsr_ = wbsr as WritebackSettingRow;
-                if (wbsr_.WritebackType == ColumnWritebackType.Granularity)
+                if (wbsr.WritebackType == ColumnWritebackType.Granularity)
                 {
-                    string column = Column.ParseName(wbsr_.Column);
+                    string column = Column.ParseName(wbsr.Column);
 
                     cell.Value = column;
 
@@ -1299,16 +1286,15 @@ namespace RalbeNo.Controller
 
             foreach (WritebackSettingRow wbsr in g)
             {
-                WritebackSettingRow wbsr_ = wbsr as WritebackSettingRow;
-                if (wbsr_.WritebackType == ColumnWritebackType.Editable)
+                if (wbsr.WritebackType == ColumnWritebackType.Editable)
                 {
-                    string column = Column.ParseName(wbsr_.Column);
+                    string column = Column.ParseName(wbsr.Column);
 
                     cell.Value = column;
                     measList.Add(GetExcelColumnName(cell.Column));
 
                     cell = cell.Offset[1, 0];
-                    if (wbsr_.Scale == 0)
+                    if (wbsr.Scale == 0)
                         cell.Value = "0";
                     else
                         cell.Value = "0.000";
@@ -1372,7 +1358,7 @@ namespace RalbeNo.Controller
             // WbkSheetsVisible can show them, and it finds them by the SHEET_WBKTABLE property.
             wbkSheet.Visible = XlSheetVisibility.xlSheetVeryHidden;
 
-            CustomPropertiesManager.SetProperty(wbkSheet, "SHEET_WBKTABLE", $"{_table}");
+            CustomPropertiesManager.SetProperty(wbkSheet, "SHEET_WBKTABLE", _table);
         }
 
         private string GetWbkTableName(string tableName)
@@ -1471,7 +1457,7 @@ namespace RalbeNo.Controller
                 // over to a new letter.
                 modulo = (dividend - 1) % 26;
                 columnName = Convert.ToChar(65 + modulo).ToString() + columnName;
-                dividend = (int)((dividend - modulo) / 26);
+                dividend = (dividend - modulo) / 26;
             }
 
             return columnName;
@@ -1618,15 +1604,12 @@ namespace RalbeNo.Controller
             string attribs = wss.SetOfKeys;
             int numKeys = attr.Count;
 
-            string MASTER_QUERY2 = MASTER_QUERY;
-            string aQuery = string.Format(MASTER_QUERY2, measure, (wsr.WeigthExpression == null) ? "NULL" : wsr.WeigthExpression, 
+            string aQuery = string.Format(MASTER_QUERY, measure, (wsr.WeigthExpression == null) ? "NULL" : wsr.WeigthExpression, 
                 attribsAsRows, "@TUPLE", attribs, origin);
 
-            string MASTER_QUERY_ALL2 = MASTER_QUERY_ALL;
-            string aQueryAll = string.Format(MASTER_QUERY_ALL2, measure, (wsr.WeigthExpression == null) ? "NULL" : wsr.WeigthExpression, 
+            string aQueryAll = string.Format(MASTER_QUERY_ALL, measure, (wsr.WeigthExpression == null) ? "NULL" : wsr.WeigthExpression, 
                 attribsAsRows, attribs, origin);
 
-            int nAttributes = wss.AttributeMembers.Count;
             WritebackOutput outputs = new WritebackOutput(this, null, measure);
             foreach (KeyValuePair<string, double> change in dataChanges.Changes)
             {
@@ -1662,7 +1645,7 @@ namespace RalbeNo.Controller
                     while (dr.Read())
                     {
                         // The reader is read as the key columns first, then the target measure at
-                        // index nAttributes, then the weight right after it when a weight
+                        // index numKeys, then the weight right after it when a weight
                         // expression is set.
                         object[] key = new object[numKeys];
                         bool hasNull = false;
@@ -1685,7 +1668,7 @@ namespace RalbeNo.Controller
 
                         keys.Add(key);
 
-                        object o = dr.GetValue(nAttributes);
+                        object o = dr.GetValue(numKeys);
                         // A null target becomes NaN so that the allocators can see missing cells.
                         // NaN results are skipped below and produce no row.
                         if (BMath.IsNull(o))
@@ -1695,7 +1678,7 @@ namespace RalbeNo.Controller
 
                         if (wss.Parent.WeigthExpression != null)
                         {
-                            o = dr.GetValue(nAttributes + 1);
+                            o = dr.GetValue(numKeys + 1);
                             if (BMath.IsNull(o))
                                 weights.Add(double.NaN);
                             else
@@ -1728,7 +1711,7 @@ namespace RalbeNo.Controller
 
                 for (int i = 0; i < keys.Count; i++)
                 {
-                    double v = Convert.ToDouble(targetValues[i]);
+                    double v = targetValues[i];
                     if (double.IsNaN(v))
                         continue;
 
@@ -1751,19 +1734,18 @@ namespace RalbeNo.Controller
             if (i == -1)
                 return clause;
 
-            string maughtyText = mdxSelect;
-            int tail = (_FROM_).Length;
-            int next = maughtyText.IndexOf(_FROM_, i + tail - 1, StringComparison.InvariantCultureIgnoreCase);
+            int tail = _FROM_.Length;
+            int next = mdxSelect.IndexOf(_FROM_, i + tail - 1, StringComparison.InvariantCultureIgnoreCase);
 
             if (next == -1)
             {
-                clause = maughtyText.Substring(i + tail - 1);
+                clause = mdxSelect.Substring(i + tail - 1);
             }
             else
             {
                 // A second " FROM " means a subselect. The text is then split at "ON ROWS FROM",
                 // and exactly one such split point is accepted.
-                string[] split = fromRegex.Split(maughtyText);
+                string[] split = fromRegex.Split(mdxSelect);
                 if (split.Length != 2)
                     throw new InvalidExpressionException("unsupported mdx");
                 clause = split[1];

@@ -117,9 +117,7 @@ namespace RalbeNo.Controller
                 case STATE.PENDING:
                     {
                         // The result is ignored; ResolvePending always returns true.
-                        if (!ResolvePending())
-                        {
-                        }
+                        ResolvePending();
                         break;
                     }
                 case STATE.PROCESS:

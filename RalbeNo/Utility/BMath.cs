@@ -91,14 +91,13 @@ namespace RalbeNo.Utility
 
         internal static bool IsNull(object value)
         {
-            return value == null || value == (object)System.DBNull.Value;
+            return value == null || value == DBNull.Value;
         }
         internal static double Round(double notRoundedValue, int scale)
         {
             // Midpoints round away from zero: 2.5 becomes 3 and -2.5 becomes -3, not banker's
             // rounding.
-            double value = Math.Round(notRoundedValue, scale, MidpointRounding.AwayFromZero);
-            return value;
+            return Math.Round(notRoundedValue, scale, MidpointRounding.AwayFromZero);
         }
         private static double Abs(double a)
         {

@@ -38,8 +38,6 @@ namespace RalbeNo.Utility
         #region Public Methods
         public bool ExecuteReader(string commandText, out IDataReader adodbDataReader)
         {
-            adodbDataReader = null;
-
             Command adodbCommand = GetCommand(this.Connection);
             return ExecuteReader(commandText, adodbCommand, out adodbDataReader);
         }
@@ -88,31 +86,24 @@ namespace RalbeNo.Utility
             Debug.Assert(adodbCommand != null);
             Debug.Assert(!String.IsNullOrEmpty(commandText));
             adodbDataReader = null;
-            DateTime beginTime = DateTime.Now;
             bool success = false;
             try
             {
-                try
-                {
-                    // Commands are plain text with no parameters; values must already be inside
-                    // commandText.
-                    Debug.Assert(adodbCommand.Parameters.Count == 0);
-                    adodbCommand.CommandText = commandText;
-                    object recordsAffected = null;
-                    // The final argument 1 is adCmdText, matching the CommandType set in
-                    // GetCommand.
-                    adodbDataReader = new AdodbDataReader(adodbCommand.Execute(out recordsAffected, Type.Missing, 1));
-                    success = true;
-                }
-                catch (Exception exception)
-                {
-                    // Rethrowing this way resets the stack trace; failures surface as exceptions,
-                    // so false is never returned.
-                    throw exception;
-                }
+                // Commands are plain text with no parameters; values must already be inside
+                // commandText.
+                Debug.Assert(adodbCommand.Parameters.Count == 0);
+                adodbCommand.CommandText = commandText;
+                object recordsAffected = null;
+                // The final argument 1 is adCmdText, matching the CommandType set in
+                // GetCommand.
+                adodbDataReader = new AdodbDataReader(adodbCommand.Execute(out recordsAffected, Type.Missing, 1));
+                success = true;
             }
-            finally
+            catch (Exception exception)
             {
+                // Rethrowing this way resets the stack trace; failures surface as exceptions,
+                // so false is never returned.
+                throw exception;
             }
             return success;
         }
@@ -121,25 +112,18 @@ namespace RalbeNo.Utility
             Debug.Assert(adodbCommand != null);
             Debug.Assert(!String.IsNullOrEmpty(commandText));
 
-            DateTime beginTime = DateTime.Now;
             bool success = false;
             try
             {
-                try
-                {
-                    Debug.Assert(adodbCommand.Parameters.Count == 0);
-                    adodbCommand.CommandText = commandText;
-                    object recordsAffected = null;
-                    adodbCommand.Execute(out recordsAffected, Type.Missing, 1);
-                    success = true;
-                }
-                catch (Exception exception)
-                {
-                    throw exception;
-                }
+                Debug.Assert(adodbCommand.Parameters.Count == 0);
+                adodbCommand.CommandText = commandText;
+                object recordsAffected = null;
+                adodbCommand.Execute(out recordsAffected, Type.Missing, 1);
+                success = true;
             }
-            finally
+            catch (Exception exception)
             {
+                throw exception;
             }
             return success;
         }
@@ -237,7 +221,7 @@ namespace RalbeNo.Utility
             public bool GetBoolean(int i)
             {
                 Debug.Assert(_rs != null);
-                return Convert.ToBoolean(_rs.Fields[(object)i].Value);
+                return Convert.ToBoolean(_rs.Fields[i].Value);
             }
             public byte GetByte(int i)
             {
@@ -266,7 +250,7 @@ namespace RalbeNo.Utility
             public DateTime GetDateTime(int i)
             {
                 Debug.Assert(_rs != null);
-                return Convert.ToDateTime(_rs.Fields[(object)i].Value);
+                return Convert.ToDateTime(_rs.Fields[i].Value);
             }
             public decimal GetDecimal(int i)
             {
@@ -275,14 +259,14 @@ namespace RalbeNo.Utility
             public double GetDouble(int i)
             {
                 Debug.Assert(_rs != null);
-                return Convert.ToDouble(_rs.Fields[(object)i].Value);
+                return Convert.ToDouble(_rs.Fields[i].Value);
             }
             public Type GetFieldType(int i)
             {
                 Debug.Assert(_rs != null);
                 // The type comes from the current value, so a null field gives DBNull's type or
                 // fails, not the column type.
-                return _rs.Fields[(object)i].Value.GetType();
+                return _rs.Fields[i].Value.GetType();
             }
             public float GetFloat(int i)
             {
@@ -299,7 +283,7 @@ namespace RalbeNo.Utility
             public int GetInt32(int i)
             {
                 Debug.Assert(_rs != null);
-                return Convert.ToInt32(_rs.Fields[(object)i].Value);
+                return Convert.ToInt32(_rs.Fields[i].Value);
             }
             public long GetInt64(int i)
             {
@@ -308,7 +292,7 @@ namespace RalbeNo.Utility
             public string GetName(int i)
             {
                 Debug.Assert(_rs != null);
-                return _rs.Fields[(object)i].Name;
+                return _rs.Fields[i].Name;
             }
             public int GetOrdinal(string name)
             {
@@ -321,7 +305,7 @@ namespace RalbeNo.Utility
             public object GetValue(int i)
             {
                 Debug.Assert(_rs != null);
-                return _rs.Fields[(object)i].Value;
+                return _rs.Fields[i].Value;
             }
 
             public int GetValues(object[] values)

@@ -52,7 +52,7 @@ namespace RalbeNo.Utility
                 return true;
             if (_innerCounter == 0)
             {
-                _innerCounter = +1;
+                _innerCounter = 1;
                 // The prior values are saved so that Enable restores what the user had rather than
                 // forcing true.
                 _enableEvents = _application.EnableEvents;
