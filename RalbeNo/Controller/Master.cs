@@ -449,9 +449,9 @@ namespace RalbeNo.Controller
             this.Id = Guid.NewGuid();
 
             // rootsheet
-            CustomPropertiesManager.GetProperty(_workbook, "rootsheet", true);
+            CustomPropertiesManager.GetProperty(_workbook, CustomPropertiesManager.ROOTSHEET, true);
             // Every Master writes a fresh ID into the workbook.
-            CustomPropertiesManager.SetProperty(Wb, "ID", Id.ToString());
+            CustomPropertiesManager.SetProperty(Wb, CustomPropertiesManager.ID, Id.ToString());
 
             // These lists back the type and allocation combo boxes, and their first entries are
             // blank.
@@ -466,7 +466,7 @@ namespace RalbeNo.Controller
             _allocColl.Add(new Allocation() { Mode = AllocationMode.WEIGHTED_INCREMENT, DisplayMode = "Weighted Increment" });
             _allocColl.Add(new Allocation() { Mode = AllocationMode.REPLICATE, DisplayMode = "Replicate" });
 
-            CustomProperty settings = CustomPropertiesManager.GetProperty(_workbook, "SETTINGS", false);
+            CustomProperty settings = CustomPropertiesManager.GetProperty(_workbook, CustomPropertiesManager.SETTINGS, false);
             if (settings != null)
                 foreach (WritebackSettingRow wbsr in (List<WritebackSettingRow>)GetObject(settings.Value, typeof(List<WritebackSettingRow>)))
                     _writebackSettings.Add(wbsr.Column, wbsr);
@@ -570,7 +570,7 @@ namespace RalbeNo.Controller
                 // show wbk sheets
                 foreach(Worksheet wks in _workbook.Worksheets)
                 {
-                    CustomProperty p = CustomPropertiesManager.GetProperty(wks, "SHEET_WBKTABLE", false);
+                    CustomProperty p = CustomPropertiesManager.GetProperty(wks, CustomPropertiesManager.SHEET_WBKTABLE, false);
                     if (p != null)
                     {
                         wks.Visible = _WbkSheetsVisible ? XlSheetVisibility.xlSheetVisible : XlSheetVisibility.xlSheetVeryHidden;
@@ -679,7 +679,7 @@ namespace RalbeNo.Controller
             foreach (IGrouping<string, WritebackSettingRow> g in _writebackSettings.Values.GroupBy(x => Column.ParseTable(x.Column)))
                 AttachWritebackTable(g);
 
-            CustomPropertiesManager.SetProperty(_workbook, "RUNNING", true.ToString());
+            CustomPropertiesManager.SetProperty(_workbook, CustomPropertiesManager.RUNNING, true.ToString());
             _isPreparedWorkbook = true;
             _ucControl.DisableSubmitButtons();
             EnsureModel(true);
@@ -865,7 +865,7 @@ namespace RalbeNo.Controller
 
                 string xml = GetXML(list);
 
-                CustomPropertiesManager.SetProperty(this._workbook, "SETTINGS", xml);
+                CustomPropertiesManager.SetProperty(this._workbook, CustomPropertiesManager.SETTINGS, xml);
                 MessageBox.Show("Settings saved!");
             }
             finally
@@ -884,7 +884,7 @@ namespace RalbeNo.Controller
         {
             // A workbook counts as prepared only when its RUNNING custom property converts to
             // true.
-            CustomProperty p = CustomPropertiesManager.GetProperty(_workbook, "RUNNING", false);
+            CustomProperty p = CustomPropertiesManager.GetProperty(_workbook, CustomPropertiesManager.RUNNING, false);
             if (p == null)
                 return false;
 
@@ -1358,7 +1358,7 @@ namespace RalbeNo.Controller
             // WbkSheetsVisible can show them, and it finds them by the SHEET_WBKTABLE property.
             wbkSheet.Visible = XlSheetVisibility.xlSheetVeryHidden;
 
-            CustomPropertiesManager.SetProperty(wbkSheet, "SHEET_WBKTABLE", _table);
+            CustomPropertiesManager.SetProperty(wbkSheet, CustomPropertiesManager.SHEET_WBKTABLE, _table);
         }
 
         private string GetWbkTableName(string tableName)
@@ -1376,7 +1376,7 @@ namespace RalbeNo.Controller
 
             foreach (Worksheet wks in _workbook.Worksheets)
             {
-                CustomProperty p = CustomPropertiesManager.GetProperty(wks, "SHEET_WBKTABLE", false);
+                CustomProperty p = CustomPropertiesManager.GetProperty(wks, CustomPropertiesManager.SHEET_WBKTABLE, false);
                 if (p != null)
                 {
                     if (wks.ListObjects.Count > 0)

@@ -94,9 +94,8 @@ namespace RalbeNo.Utility
                 Debug.Assert(adodbCommand.Parameters.Count == 0);
                 adodbCommand.CommandText = commandText;
                 object recordsAffected = null;
-                // The final argument 1 is adCmdText, matching the CommandType set in
-                // GetCommand.
-                adodbDataReader = new AdodbDataReader(adodbCommand.Execute(out recordsAffected, Type.Missing, 1));
+                // The options are adCmdText, matching the CommandType set in GetCommand.
+                adodbDataReader = new AdodbDataReader(adodbCommand.Execute(out recordsAffected, Type.Missing, (int)CommandTypeEnum.adCmdText));
                 success = true;
             }
             catch (Exception exception)
@@ -118,7 +117,7 @@ namespace RalbeNo.Utility
                 Debug.Assert(adodbCommand.Parameters.Count == 0);
                 adodbCommand.CommandText = commandText;
                 object recordsAffected = null;
-                adodbCommand.Execute(out recordsAffected, Type.Missing, 1);
+                adodbCommand.Execute(out recordsAffected, Type.Missing, (int)CommandTypeEnum.adCmdText);
                 success = true;
             }
             catch (Exception exception)
