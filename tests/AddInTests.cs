@@ -4,7 +4,7 @@ using Excel = Microsoft.Office.Interop.Excel;
 
 namespace RalbeNo.Tests
 {
-    /// <summary>Jobs 1 and 13: the add-in starts with Excel and follows the workbook's events.</summary>
+    /// <summary>The add-in starts with Excel and follows the workbook's events.</summary>
     public class AddInTests
     {
         private static string Property(Excel.Worksheet sheet, string name)

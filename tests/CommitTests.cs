@@ -7,7 +7,7 @@ using Excel = Microsoft.Office.Interop.Excel;
 
 namespace RalbeNo.Tests
 {
-    /// <summary>Job 5: Commit prepares the workbook for writeback.</summary>
+    /// <summary>Commit prepares the workbook for writeback.</summary>
     public class CommitTests
     {
         [Fact]

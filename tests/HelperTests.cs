@@ -5,7 +5,7 @@ using Xunit;
 
 namespace RalbeNo.Tests
 {
-    /// <summary>Job 14: the MDX and Excel-address helpers.</summary>
+    /// <summary>The MDX and Excel-address helpers.</summary>
     public class HelperTests
     {
         [Fact]

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace RalbeNo.Tests
 {
-    /// <summary>Job 12: the measures dialog changes a PowerPivot measure's formula in the model.</summary>
+    /// <summary>The measures dialog changes a PowerPivot measure's formula in the model.</summary>
     public class MeasuresTests
     {
         [Fact]

@@ -7,7 +7,7 @@ using Excel = Microsoft.Office.Interop.Excel;
 
 namespace RalbeNo.Tests
 {
-    /// <summary>Job 2: the workbook's model through Factory and aw4pInternal.</summary>
+    /// <summary>The workbook's model through Factory and aw4pInternal.</summary>
     public class ModelTests
     {
         [Fact]

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace RalbeNo.Tests
 {
-    /// <summary>Jobs 3 and 4: the settings pane, saved into the workbook and restored from it.</summary>
+    /// <summary>The settings pane, saved into the workbook and restored from it.</summary>
     public class SettingsTests
     {
         private static object[] Column(UCWritebackSettings pane, int index)

@@ -6,7 +6,7 @@ using Excel = Microsoft.Office.Interop.Excel;
 
 namespace RalbeNo.Tests
 {
-    /// <summary>Jobs 6 to 11: the writeback session on the sample workbook, prepared through the pane.</summary>
+    /// <summary>The writeback session on the sample workbook, prepared through the pane.</summary>
     public class WritebackTests
     {
         private static Session Started(AllocationMode allocation = AllocationMode.EQUAL_ALLOCATION, string weight = null)
